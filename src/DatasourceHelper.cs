@@ -8,7 +8,6 @@ using LANNOLOR.Amelia.DataModule.Services.DataSource;
 using LANNOLOR.Amelia.ProjectNodeData.Interface;
 using LANNOLOR.Amelia.ProjectNodeData.SetupCommon;
 using ThinkGeo.MapSuite.Core;
-using Properties = LANNOLOR.Amelia.Tools.SubmodelManager.Properties.Resources;
 
 namespace LANNOLOR.Amelia.Tools.SubmodelManager
 {
@@ -31,32 +30,32 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                 case DBTypes.PostGIS:
                     if (string.IsNullOrEmpty(target.ServerName))
                     {
-                        error = Properties.CloneDatabaseErrorServerBlank;
+                        error = Properties.Resources.CloneDatabaseErrorServerBlank;
                         return false;
                     }
 
                     if (string.IsNullOrEmpty(target.DBName))
                     {
-                        error = Properties.CloneDatabaseErrorDatabaseBlank;
+                        error = Properties.Resources.CloneDatabaseErrorDatabaseBlank;
                         return false;
                     }
 
                     // Only zero and negative ports are rejected here; there is no upper bound.
                     if (target.Port < 1)
                     {
-                        error = Properties.CloneDatabaseErrorPortInvalid;
+                        error = Properties.Resources.CloneDatabaseErrorPortInvalid;
                         return false;
                     }
 
                     if (string.IsNullOrEmpty(target.UserName))
                     {
-                        error = Properties.CloneDatabaseErrorUserBlank;
+                        error = Properties.Resources.CloneDatabaseErrorUserBlank;
                         return false;
                     }
 
                     if (string.IsNullOrEmpty(target.Password))
                     {
-                        error = Properties.CloneDatabaseErrorPasswordBlank;
+                        error = Properties.Resources.CloneDatabaseErrorPasswordBlank;
                         return false;
                     }
 
@@ -64,7 +63,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                     // never fail.
                     if (checkDbName && string.IsNullOrEmpty(target.DBName))
                     {
-                        error = Properties.CloneDatabaseErrorPasswordBlank;
+                        error = Properties.Resources.CloneDatabaseErrorPasswordBlank;
                         return false;
                     }
 
@@ -73,7 +72,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                 case DBTypes.SpatiaLite:
                     if (string.IsNullOrEmpty(target.DBFilePath))
                     {
-                        error = Properties.CloneDatabaseErrorFilenameBlank;
+                        error = Properties.Resources.CloneDatabaseErrorFilenameBlank;
                         return false;
                     }
 
@@ -105,7 +104,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                         string.Compare(source.DBName, target.DBName, StringComparison.InvariantCultureIgnoreCase) == 0 &&
                         source.Port == target.Port)
                     {
-                        error = Properties.CloneDatabaseErrorSelfRelection;
+                        error = Properties.Resources.CloneDatabaseErrorSelfRelection;
                         return false;
                     }
 
@@ -116,7 +115,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                     // relative and absolute, are not seen as equal.
                     if (string.Compare(source.DBFilePath, target.DBFilePath, StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
-                        error = Properties.CloneDatabaseErrorSelfRelectionFilename;
+                        error = Properties.Resources.CloneDatabaseErrorSelfRelectionFilename;
                         return false;
                     }
 
@@ -245,7 +244,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
 
         /// <summary>
         /// Inverse of AsDataSource for the two known data source types; any other type, or null,
-        /// gives null. The port is not copied into the result.
+        /// gives null.
         /// </summary>
         public static ProjectModuleSelectionData AsProjectModuleSelectionData(this IDataSource dataSource)
         {
@@ -266,6 +265,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                 {
                     DBType = DBTypes.PostGIS,
                     ServerName = pg.DbServer,
+                    Port = pg.DbPort,
                     UserName = pg.DbUsername,
                     Password = pg.DbPasswd,
                     DBName = pg.DbName
