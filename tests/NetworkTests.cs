@@ -36,18 +36,18 @@ namespace SubmodelManager.Tests
             {
                 model.Sql("INSERT INTO msm_Node (MUID) VALUES ('N1'), ('N2'), ('N3'), ('N4'), ('N5')");
                 model.Sql("INSERT INTO msm_Link (MUID, _FromNodeID, _ToNodeID) VALUES ('L1', 'N1', 'N2'), ('L2', 'N2', 'N3'), ('L3', 'N3', 'N4'), ('L4', 'N4', 'N5')");
-                model.Sql("INSERT INTO msm_BBoundary (MUID, TypeNo, NodeID) VALUES ('Sub_Up1', 9, 'N1'), ('Sub_Up3', 9, 'N3'), ('Sub_Down5', 12, 'N5'), ('Sub_Down2', 12, 'N2'), ('Sub_Other', 1, 'N3'), ('Old', 9, 'N3')");
+                model.Sql("INSERT INTO msm_BBoundary (MUID, TypeNo, NodeID) VALUES ('Sub_Up1', 9, 'N1'), ('Sub_Up2', 9, 'N2'), ('Sub_Up3', 9, 'N3'), ('Sub_Down5', 12, 'N5'), ('Sub_Down4', 12, 'N4'), ('Sub_Down2', 12, 'N2'), ('Sub_Other', 1, 'N3'), ('Old', 9, 'N3')");
                 model.Sql("INSERT INTO m_Domain (MUID, TableName, FieldName, Code, Description) VALUES ('D9', 'msm_BBoundary', 'TypeNo', 9, 'Inflow level'), ('D12', 'msm_BBoundary', 'TypeNo', 12, 'Outlet level')");
 
                 var candidates = SubmodelManagerHelper.GetBoundaryCandidateses(model.Selection, new DataTableContainer()).ToDictionary(c => c.Muid);
-                Assert.Equal(new[] { "Sub_Down2", "Sub_Down5", "Sub_Other", "Sub_Up1", "Sub_Up3" }, candidates.Keys.OrderBy(k => k));
+                Assert.Equal(new[] { "Sub_Down2", "Sub_Down4", "Sub_Down5", "Sub_Other", "Sub_Up1", "Sub_Up2", "Sub_Up3" }, candidates.Keys.OrderBy(k => k));
                 Assert.Equal(new[] { "Sub_Down2", "Sub_Up3" }, candidates.Values.Where(c => c.Remove).Select(c => c.Muid).OrderBy(k => k));
                 Assert.Equal("Inflow level", candidates["Sub_Up3"].Type);
                 Assert.Equal("Outlet level", candidates["Sub_Down5"].Type);
                 Assert.Equal(string.Empty, candidates["Sub_Other"].Type);
 
                 SubmodelManagerHelper.RemoveBoundariesFromMergedModel(model.Selection, new[] { "Sub_Down2", "Sub_Up3" }, new DataTableContainer());
-                Assert.Equal(new[] { "Old", "Sub_Down5", "Sub_Other", "Sub_Up1" }, model.Muids("msm_BBoundary"));
+                Assert.Equal(new[] { "Old", "Sub_Down4", "Sub_Down5", "Sub_Other", "Sub_Up1", "Sub_Up2" }, model.Muids("msm_BBoundary"));
             }
         }
     }
