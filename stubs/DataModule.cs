@@ -140,7 +140,7 @@ namespace LANNOLOR.Amelia.DataModule.Services.DataSource
         /// <summary>
         /// Turns a filter as the host writes it into this database's SQL.
         /// </summary>
-        public virtual string ToSql(string filter)
+        internal virtual string ToSql(string filter)
         {
             return filter;
         }
@@ -257,7 +257,7 @@ namespace LANNOLOR.Amelia.DataModule.Services.DataSource
         }
 
         // PostgreSQL has no [name] quoting, and its StartsWith is called starts_with.
-        public override string ToSql(string filter)
+        internal override string ToSql(string filter)
         {
             return Regex.Replace(Regex.Replace(filter, @"\[(\w+)\]", "$1"), @"\bStartsWith\(", "starts_with(", RegexOptions.IgnoreCase);
         }
@@ -470,7 +470,7 @@ namespace LANNOLOR.Amelia.DataModule.Services.DataTables
             get { return container.Source; }
         }
 
-        protected List<string> Muids(string where, params object[] values)
+        private List<string> Muids(string where, params object[] values)
         {
             string sql = "SELECT MUID FROM " + TableName + (where == null ? string.Empty : " WHERE " + where);
             return Source.Query(sql, values).Select(row => (string)row[0]).ToList();
