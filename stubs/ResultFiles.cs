@@ -203,7 +203,7 @@ namespace LANNOLOR.Services.Provider.MIKE
             {
                 var feature = new Feature();
                 feature.AttributeValues["ID"] = element.Key;
-                feature.AttributeValues["Quantities"] = element.Select(parts => string.Join(";", parts.Take(3))).Distinct().Select(quantity => quantity.Split(';'))
+                feature.AttributeValues["Quantities"] = element.DistinctBy(parts => string.Join(";", parts.Take(3)))
                     .Select(parts => (IQuantity)new Quantity { Id = parts[0], EumQuantity = new eumQuantity(Enum.Parse<eumItem>(parts[1]), Enum.Parse<eumUnit>(parts[2])) }).ToArray();
                 collection.Features.Add(feature);
             }
