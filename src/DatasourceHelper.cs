@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
+using System.Linq;
 using System.Collections.ObjectModel;
 using LANNOLOR.Amelia.DataModule.Interface.Services;
 using LANNOLOR.Amelia.DataModule.Services.DataSource;
@@ -325,22 +326,31 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
             ShapeFileFeatureLayer shapeFileFeatureLayer = new ShapeFileFeatureLayer(shapeFileName);
             shapeFileFeatureLayer.RequireIndex = false;
             shapeFileFeatureLayer.Open();
-            DataTable featureTable = GetAllFeatureData(shapeFileFeatureLayer);
-            shapeFileFeatureLayer.Close();
+            DataTable featureTable;
+            try
+            {
+                featureTable = GetAllFeatureData(shapeFileFeatureLayer);
+            }
+            finally
+            {
+                shapeFileFeatureLayer.Close();
+            }
             return featureTable;
         }
 
         /// <summary>
         /// Builds a string-typed table with an "ID" column for the feature id, then one column per
-        /// shapefile column. The layer must already be open.
+        /// shapefile column; a shapefile column named "ID" holds its own values in place of the
+        /// feature id. The layer must already be open.
         /// </summary>
         public static DataTable GetAllFeatureData(ShapeFileFeatureLayer shapeFileFeatureLayer)
         {
             DataTable featureTable = new DataTable();
             Collection<FeatureSourceColumn> columns = shapeFileFeatureLayer.QueryTools.GetColumns();
-            // A shapefile column that is itself named "ID" would make Columns.Add throw a
-            // duplicate-name error.
-            featureTable.Columns.Add("ID");
+            if (columns.All(column => column.ColumnName != "ID"))
+            {
+                featureTable.Columns.Add("ID");
+            }
             foreach (FeatureSourceColumn column in columns)
             {
                 featureTable.Columns.Add(column.ColumnName);
@@ -370,9 +380,16 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                                                 RequireIndex = false
                                             };
             shapeFileFeatureLayer.Open();
-            // Feature ids are treated as one-based, so record 0 is looked up as id "1".
-            var feature = shapeFileFeatureLayer.QueryTools.GetFeatureById( (record+1).ToString(), ReturningColumnsType.NoColumns);
-            shapeFileFeatureLayer.Close();
+            Feature feature;
+            try
+            {
+                // Feature ids are treated as one-based, so record 0 is looked up as id "1".
+                feature = shapeFileFeatureLayer.QueryTools.GetFeatureById( (record+1).ToString(), ReturningColumnsType.NoColumns);
+            }
+            finally
+            {
+                shapeFileFeatureLayer.Close();
+            }
             // A shape that is not a multipolygon gives null.
             return feature.GetShape() as MultipolygonShape;
         }

@@ -490,84 +490,89 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
 
         /// <summary>
         /// Opens a separate connection to the submodel database using the active model of the given
-        /// container, and closes it when done. An exception before the close leaves it open.
+        /// container, and closes it when done, also when an exception is thrown.
         /// </summary>
         public static IList<BoundaryRemoveCandidates> GetBoundaryCandidateses(ProjectModuleSelectionData projectModuleSelectionData, IDataTableContainer dataTables)
         {
             IDataSource dataSource = projectModuleSelectionData.AsDataSource();
             var datatables = new DataTableContainer { DataSource = dataSource };
             dataSource.OpenDatabase();
-            datatables.SetActiveModel(dataTables.ActiveModel);
-
-            var list = new List<BoundaryRemoveCandidates>();
-
-            // Identify how many 'Sub_' starting boundary calculation items, which is connected to network and has height boundary type
-
-            IMUTable boundaryTable = datatables["msm_BBoundary"];
-
-            IMSMNodeTable nodeDataTable = (IMSMNodeTable)datatables["msm_Node"];
-
-            var connections = ((DataSource.BaseDataSource)(datatables.DataSource)).GetConnectivity();
-            // Only boundaries with the Sub_ prefix are considered, so boundaries that already
-            // existed in the model are never offered.
-            foreach (var muid in boundaryTable.GetMUIDs("StartsWith([MUID],'Sub_')"))
+            try
             {
-                var boundaryItem = (DataSource.DataTypes.msm_BBoundary)boundaryTable.Get(muid, false, true);
+                datatables.SetActiveModel(dataTables.ActiveModel);
 
-                // Type 9 boundaries are checked upstream and type 12 downstream. A boundary is
-                // proposed for removal when a link next to its node still has neighbours, which
-                // means the node is no longer a network end.
-                if (boundaryItem.TypeNo != null && boundaryItem.TypeNo.Value == 9)
+                var list = new List<BoundaryRemoveCandidates>();
+
+                // Identify how many 'Sub_' starting boundary calculation items, which is connected to network and has height boundary type
+
+                IMUTable boundaryTable = datatables["msm_BBoundary"];
+
+                IMSMNodeTable nodeDataTable = (IMSMNodeTable)datatables["msm_Node"];
+
+                var connections = ((DataSource.BaseDataSource)(datatables.DataSource)).GetConnectivity();
+                // Only boundaries with the Sub_ prefix are considered, so boundaries that already
+                // existed in the model are never offered.
+                foreach (var muid in boundaryTable.GetMUIDs("StartsWith([MUID],'Sub_')"))
                 {
-                    bool remove = true;
-                    foreach (string linkMuid in nodeDataTable.GetUpstreamLinks(boundaryItem.NodeID))
+                    var boundaryItem = (DataSource.DataTypes.msm_BBoundary)boundaryTable.Get(muid, false, true);
+
+                    // Type 9 boundaries are checked upstream and type 12 downstream. A boundary is
+                    // proposed for removal when a link next to its node still has neighbours, which
+                    // means the node is no longer a network end.
+                    if (boundaryItem.TypeNo != null && boundaryItem.TypeNo.Value == 9)
                     {
-                        // connections must hold every link returned by GetUpstreamLinks, otherwise
-                        // the lookup throws.
-                        if (connections[linkMuid].UpstreamLinks.Any())
+                        bool remove = true;
+                        foreach (string linkMuid in nodeDataTable.GetUpstreamLinks(boundaryItem.NodeID))
                         {
-                            remove = false;
-                            break;
+                            // connections must hold every link returned by GetUpstreamLinks, otherwise
+                            // the lookup throws.
+                            if (connections[linkMuid].UpstreamLinks.Any())
+                            {
+                                remove = false;
+                                break;
+                            }
+                        }
+
+                        // remove becomes false when a neighbour exists, and that is when Remove = true
+                        // is proposed; the flag names are inverted relative to the outcome.
+                        if (!remove)
+                        {
+                            list.Add(new BoundaryRemoveCandidates { Remove = true, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
                         }
                     }
-
-                    // remove becomes false when a neighbour exists, and that is when Remove = true
-                    // is proposed; the flag names are inverted relative to the outcome.
-                    if (!remove)
+                    else if (boundaryItem.TypeNo != null && boundaryItem.TypeNo.Value == 12)
                     {
-                        list.Add(new BoundaryRemoveCandidates { Remove = true, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
-                    }
-                }
-                else if (boundaryItem.TypeNo != null && boundaryItem.TypeNo.Value == 12)
-                {
-                    bool remove = true;
-                    foreach (string linkMuid in nodeDataTable.GetDownstreamLinks(boundaryItem.NodeID))
-                    {
-                        if (connections[linkMuid].DownstreamLinks.Any())
+                        bool remove = true;
+                        foreach (string linkMuid in nodeDataTable.GetDownstreamLinks(boundaryItem.NodeID))
                         {
-                            remove = false;
-                            break;
+                            if (connections[linkMuid].DownstreamLinks.Any())
+                            {
+                                remove = false;
+                                break;
+                            }
+                        }
+
+                        if (!remove)
+                        {
+                            list.Add(new BoundaryRemoveCandidates { Remove = true, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
                         }
                     }
-
-                    if (!remove)
-                    {
-                        list.Add(new BoundaryRemoveCandidates { Remove = true, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
-                    }
                 }
-            }
           
-            // Each Sub_ boundary not already listed is added with Remove = false, so every
-            // prefixed boundary appears exactly once.
-            foreach (string muid in boundaryTable.GetMUIDs("StartsWith([MUID],'Sub_')").Where(muid => list.Find(c => c.Muid == muid) == null))
-            {
-                var boundaryItem = (DataSource.DataTypes.msm_BBoundary) boundaryTable.Get(muid, false, true);
-                list.Add(new BoundaryRemoveCandidates { Remove = false, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
+                // Each Sub_ boundary not already listed is added with Remove = false, so every
+                // prefixed boundary appears exactly once.
+                foreach (string muid in boundaryTable.GetMUIDs("StartsWith([MUID],'Sub_')").Where(muid => list.Find(c => c.Muid == muid) == null))
+                {
+                    var boundaryItem = (DataSource.DataTypes.msm_BBoundary) boundaryTable.Get(muid, false, true);
+                    list.Add(new BoundaryRemoveCandidates { Remove = false, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
+                }
+
+                return list;
             }
-
-            dataSource.CloseDatabase();
-
-            return list;
+            finally
+            {
+                dataSource.CloseDatabase();
+            }
         }
 
         /// <summary>
@@ -579,12 +584,17 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
             IDataSource dataSource = projectModuleSelectionData.AsDataSource();
             var datatables = new DataTableContainer { DataSource = dataSource };
             dataSource.OpenDatabase();
-            datatables.SetActiveModel(dataTables.ActiveModel);
+            try
+            {
+                datatables.SetActiveModel(dataTables.ActiveModel);
 
-            var boundaryTable = datatables["msm_BBoundary"];
-            boundaryTable.MultiDeleteByCommand(muids.ToList(), null, true, false);
-
-            dataSource.CloseDatabase();
+                var boundaryTable = datatables["msm_BBoundary"];
+                boundaryTable.MultiDeleteByCommand(muids.ToList(), null, true, false);
+            }
+            finally
+            {
+                dataSource.CloseDatabase();
+            }
         }
         #region Get results
 

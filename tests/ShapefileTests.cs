@@ -46,6 +46,12 @@ namespace SubmodelManager.Tests
             Assert.Equal(new[] { "ID", "NAME", "PERSONS" }, table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new object[] { "1", "North", "120" }, table.Rows[0].ItemArray);
             Assert.Equal(new object[] { "2", "South", "75" }, table.Rows[1].ItemArray);
+
+            // A shapefile column named ID takes the place of the feature id.
+            string withIds = Path.Combine(folder, "ids.shp");
+            Shapefile.WriteAllFeatures(new[] { new Feature(polygons[0], new AttributesTable { { "ID", 101 }, { "NAME", "North" } }) }, withIds);
+            table = DatasourceHelper.GetAllFeatureData(withIds);
+            Assert.Equal(new object[] { "101", "North" }, table.Rows[0].ItemArray);
         }
 
         [Fact]
