@@ -45,7 +45,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
 
             switch (target.DBType)
             {
-                case DBTypes.ServerDb:
+                case DBTypes.PostGIS:
                     // Server and database names compare case-insensitively but the port must match
                     // exactly, so the same server on another port is accepted.
                     if (string.Compare(source.ServerName, target.ServerName, StringComparison.InvariantCultureIgnoreCase) == 0 && string.Compare(source.DBName, target.DBName, StringComparison.InvariantCultureIgnoreCase) == 0 && source.Port == target.Port)
@@ -54,7 +54,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                         return false;
                     }
                     break;
-                case DBTypes.FileDb:
+                case DBTypes.SpatiaLite:
                     // File paths are compared as text ignoring case; two different spellings of
                     // the same file are not detected.
                     if (string.Compare(source.DBFilePath, target.DBFilePath, StringComparison.InvariantCultureIgnoreCase) == 0)
@@ -1044,10 +1044,10 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
         {
             switch (projectModuleSelectionData.DBType)
             {
-                case DBTypes.ServerDb:
+                case DBTypes.PostGIS:
                     // Server databases are shown as database@server; the port is left out.
                     return string.Format("{1}@{0}", projectModuleSelectionData.ServerName, projectModuleSelectionData.DBName);
-                case DBTypes.FileDb:
+                case DBTypes.SpatiaLite:
                     return projectModuleSelectionData.DBFilePath;
                 default:
                     return string.Empty;

@@ -5,9 +5,7 @@ namespace LANNOLOR.Amelia.ProjectNodeData.Interface
     public enum DBTypes
     {
         PostGIS,
-        SpatiaLite,
-        ServerDb = PostGIS,
-        FileDb = SpatiaLite
+        SpatiaLite
     }
 }
 
