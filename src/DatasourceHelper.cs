@@ -214,7 +214,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
             switch (target.DBType)
             {
                 case DBTypes.PostGIS:
-                    var ds = new DataSourcePostGIS(false)
+                    database = new DataSourcePostGIS(false)
                     {
                         DbServer = target.ServerName,
                         DbName = target.DBName,
@@ -222,7 +222,6 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                         DbUsername = target.UserName,
                         DbPasswd = target.Password
                     };
-                    database = ds;
                     break;
 
                 case DBTypes.SpatiaLite:
@@ -235,8 +234,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                         path = Path.ChangeExtension(path, "sqlite");
                     }
 
-                    var dss = new DataSourceSpatiaLite(false) { DbFileName = path };
-                    database = dss;
+                    database = new DataSourceSpatiaLite(false) { DbFileName = path };
                     break;
             }
 
