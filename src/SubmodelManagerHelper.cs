@@ -129,9 +129,9 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
 
             // Selection items also reference connection rows, so connections of removed load
             // points, stations and catchments are collected as well.
-            foreach (string loadpointMuid in muidDictionary["msm_LoadPoint"])
+            foreach (string loadPointMuid in muidDictionary["msm_LoadPoint"])
             {
-                foreach (var loadPointConnectionMuid in dataTable.DataTables["msm_LoadPointConnection"].GetMUIDs("LoadPointId", loadpointMuid, false, null, false))
+                foreach (var loadPointConnectionMuid in dataTable.DataTables["msm_LoadPointConnection"].GetMUIDs("LoadPointId", loadPointMuid, false, null, false))
                 {
                     removeMuids.AddRange(dataTable.GetMUIDs("TableName", "msm_LoadPointConnection", "ItemMUID", loadPointConnectionMuid, false, null, false));    
                 }
@@ -145,11 +145,11 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                 }
             }
 
-            foreach (string subcathcmentMuid in muidDictionary["msm_Catchment"])
+            foreach (string subcatchmentMuid in muidDictionary["msm_Catchment"])
             {
-                foreach (var cathcmentConnectionMuid in dataTable.DataTables["msm_CatchCon"].GetMUIDs("CatchID", subcathcmentMuid, false, null, false))
+                foreach (var catchmentConnectionMuid in dataTable.DataTables["msm_CatchCon"].GetMUIDs("CatchID", subcatchmentMuid, false, null, false))
                 {
-                    removeMuids.AddRange(dataTable.GetMUIDs("TableName", "msm_CatchCon", "ItemMUID", cathcmentConnectionMuid, false, null, false));    
+                    removeMuids.AddRange(dataTable.GetMUIDs("TableName", "msm_CatchCon", "ItemMUID", catchmentConnectionMuid, false, null, false));    
                 }
             }
 
@@ -308,9 +308,9 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
 
                     break;
                 case "msm_ADDispersionLocal":
-                    foreach (string lineId in removedMuids["msm_Link"])
+                    foreach (string linkId in removedMuids["msm_Link"])
                     {
-                        removeMuids.AddRange(dataTable.GetMUIDs("ConnectionTypeNo", "1", "LinkID", lineId, false, null, false));
+                        removeMuids.AddRange(dataTable.GetMUIDs("ConnectionTypeNo", "1", "LinkID", linkId, false, null, false));
                     }
 
                     foreach (string selectionId in removedSelections)
@@ -335,9 +335,9 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                 // Job start and run rows share one matching rule: location 3 holds a node id and
                 // location 2 a selection id.
                 case "msm_LTSJobStart":
-                    foreach (string spotLevelId in removedMuids["msm_Node"])
+                    foreach (string nodeId in removedMuids["msm_Node"])
                     {
-                        removeMuids.AddRange(dataTable.GetMUIDs("LocationNo", "3", "LocationID", spotLevelId, false, null, false));
+                        removeMuids.AddRange(dataTable.GetMUIDs("LocationNo", "3", "LocationID", nodeId, false, null, false));
                     }
 
                     foreach (string selectionId in removedSelections)
@@ -347,9 +347,9 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
 
                     break;
                 case "msm_LTSRunS":
-                    foreach (string spotLevelId in removedMuids["msm_Node"])
+                    foreach (string nodeId in removedMuids["msm_Node"])
                     {
-                        removeMuids.AddRange(dataTable.GetMUIDs("LocationNo", "3", "LocationID", spotLevelId, false, null, false));
+                        removeMuids.AddRange(dataTable.GetMUIDs("LocationNo", "3", "LocationID", nodeId, false, null, false));
                     }
 
                     foreach (string selectionId in removedSelections)
@@ -359,12 +359,12 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
 
                     break;
                 case "msm_LTSResultLocal":
-                    foreach (string spotLevelId in removedMuids["msm_Node"])
+                    foreach (string nodeId in removedMuids["msm_Node"])
                     {
                         // Result rows are matched on element type, location kind and location
                         // value together, so a node id and a link id that are equal do not match
                         // each other's rows.
-                        removeMuids.AddRange(dataTable.GetMUIDs("ElementTypeNo", "1", "StatLocationNo", "3", "StatLocation", spotLevelId, false, null, false));
+                        removeMuids.AddRange(dataTable.GetMUIDs("ElementTypeNo", "1", "StatLocationNo", "3", "StatLocation", nodeId, false, null, false));
                     }
 
                     foreach (string linkId in removedMuids["msm_Link"])
@@ -401,26 +401,26 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
             switch (dataTable.TableName)
             {
                 case "msm_ECOLABTemplate":
-                    foreach (string structureId in removedMuids["msm_Node"])
+                    foreach (string nodeId in removedMuids["msm_Node"])
                     {
-                        removeMuids.AddRange(dataTable.GetMUIDs("TypeNo", "2", "ConnectionTypeNo", "3", "NodeID", structureId, false, null, false));
+                        removeMuids.AddRange(dataTable.GetMUIDs("TypeNo", "2", "ConnectionTypeNo", "3", "NodeID", nodeId, false, null, false));
                     }
 
-                    foreach (string pipeId in removedMuids["msm_Link"])
+                    foreach (string linkId in removedMuids["msm_Link"])
                     {
-                        removeMuids.AddRange(dataTable.GetMUIDs("TypeNo", "3", "ConnectionTypeNo", "3", "LinkID", pipeId, false, null, false));
+                        removeMuids.AddRange(dataTable.GetMUIDs("TypeNo", "3", "ConnectionTypeNo", "3", "LinkID", linkId, false, null, false));
                     }
 
                     if (removedSelections != null)
                     {
-                        foreach (string surfaceId in removedSelections)
+                        foreach (string selectionId in removedSelections)
                         {
-                            removeMuids.AddRange(dataTable.GetMUIDs("TypeNo", "2", "ConnectionTypeNo", "2", "ListID", surfaceId, false, null, false));
+                            removeMuids.AddRange(dataTable.GetMUIDs("TypeNo", "2", "ConnectionTypeNo", "2", "ListID", selectionId, false, null, false));
                         }
 
-                        foreach (string surfaceId in removedSelections)
+                        foreach (string selectionId in removedSelections)
                         {
-                            removeMuids.AddRange(dataTable.GetMUIDs("TypeNo", "3", "ConnectionTypeNo", "2", "ListID", surfaceId, false, null, false));
+                            removeMuids.AddRange(dataTable.GetMUIDs("TypeNo", "3", "ConnectionTypeNo", "2", "ListID", selectionId, false, null, false));
                         }
                     }
 
@@ -495,21 +495,21 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
         public static IList<BoundaryRemoveCandidates> GetBoundaryCandidateses(ProjectModuleSelectionData projectModuleSelectionData, IDataTableContainer dataTables)
         {
             IDataSource dataSource = projectModuleSelectionData.AsDataSource();
-            var datatables = new DataTableContainer { DataSource = dataSource };
+            var submodelTables = new DataTableContainer { DataSource = dataSource };
             dataSource.OpenDatabase();
             try
             {
-                datatables.SetActiveModel(dataTables.ActiveModel);
+                submodelTables.SetActiveModel(dataTables.ActiveModel);
 
                 var list = new List<BoundaryRemoveCandidates>();
 
                 // Identify how many 'Sub_' starting boundary calculation items, which is connected to network and has height boundary type
 
-                IMUTable boundaryTable = datatables["msm_BBoundary"];
+                IMUTable boundaryTable = submodelTables["msm_BBoundary"];
 
-                IMSMNodeTable nodeDataTable = (IMSMNodeTable)datatables["msm_Node"];
+                IMSMNodeTable nodeDataTable = (IMSMNodeTable)submodelTables["msm_Node"];
 
-                var connections = ((DataSource.BaseDataSource)(datatables.DataSource)).GetConnectivity();
+                var connections = ((DataSource.BaseDataSource)(submodelTables.DataSource)).GetConnectivity();
                 // Only boundaries with the Sub_ prefix are considered, so boundaries that already
                 // existed in the model are never offered.
                 foreach (var muid in boundaryTable.GetMUIDs("StartsWith([MUID],'Sub_')"))
@@ -521,40 +521,38 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                     // means the node is no longer a network end.
                     if (boundaryItem.TypeNo != null && boundaryItem.TypeNo.Value == 9)
                     {
-                        bool remove = true;
+                        bool networkEnd = true;
                         foreach (string linkMuid in nodeDataTable.GetUpstreamLinks(boundaryItem.NodeID))
                         {
                             // connections must hold every link returned by GetUpstreamLinks, otherwise
                             // the lookup throws.
                             if (connections[linkMuid].UpstreamLinks.Any())
                             {
-                                remove = false;
+                                networkEnd = false;
                                 break;
                             }
                         }
 
-                        // remove becomes false when a neighbour exists, and that is when Remove = true
-                        // is proposed; the flag names are inverted relative to the outcome.
-                        if (!remove)
+                        if (!networkEnd)
                         {
-                            list.Add(new BoundaryRemoveCandidates { Remove = true, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
+                            list.Add(new BoundaryRemoveCandidates { Remove = true, Type = GetBoundaryType(submodelTables, boundaryItem.TypeNo), Muid = muid });
                         }
                     }
                     else if (boundaryItem.TypeNo != null && boundaryItem.TypeNo.Value == 12)
                     {
-                        bool remove = true;
+                        bool networkEnd = true;
                         foreach (string linkMuid in nodeDataTable.GetDownstreamLinks(boundaryItem.NodeID))
                         {
                             if (connections[linkMuid].DownstreamLinks.Any())
                             {
-                                remove = false;
+                                networkEnd = false;
                                 break;
                             }
                         }
 
-                        if (!remove)
+                        if (!networkEnd)
                         {
-                            list.Add(new BoundaryRemoveCandidates { Remove = true, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
+                            list.Add(new BoundaryRemoveCandidates { Remove = true, Type = GetBoundaryType(submodelTables, boundaryItem.TypeNo), Muid = muid });
                         }
                     }
                 }
@@ -564,7 +562,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                 foreach (string muid in boundaryTable.GetMUIDs("StartsWith([MUID],'Sub_')").Where(muid => list.Find(c => c.Muid == muid) == null))
                 {
                     var boundaryItem = (DataSource.DataTypes.msm_BBoundary) boundaryTable.Get(muid, false, true);
-                    list.Add(new BoundaryRemoveCandidates { Remove = false, Type = GetBoundaryType(datatables, boundaryItem.TypeNo), Muid = muid });
+                    list.Add(new BoundaryRemoveCandidates { Remove = false, Type = GetBoundaryType(submodelTables, boundaryItem.TypeNo), Muid = muid });
                 }
 
                 return list;
@@ -582,13 +580,13 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
         public static void RemoveBoundariesFromMergedModel(ProjectModuleSelectionData projectModuleSelectionData, IEnumerable<string> muids, IDataTableContainer dataTables)
         {
             IDataSource dataSource = projectModuleSelectionData.AsDataSource();
-            var datatables = new DataTableContainer { DataSource = dataSource };
+            var submodelTables = new DataTableContainer { DataSource = dataSource };
             dataSource.OpenDatabase();
             try
             {
-                datatables.SetActiveModel(dataTables.ActiveModel);
+                submodelTables.SetActiveModel(dataTables.ActiveModel);
 
-                var boundaryTable = datatables["msm_BBoundary"];
+                var boundaryTable = submodelTables["msm_BBoundary"];
                 boundaryTable.MultiDeleteByCommand(muids.ToList(), null, true, false);
             }
             finally
@@ -663,10 +661,10 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
             var timeSeriesDictionary = new Dictionary<string, TimeSeries<string, double>>();
             var res = new Res1DGisRepository(filename);
             var tsRepository = new Res1DTimeSeriesRepository(filename);
-            var tsRepositoryMaxId = tsRepository.GetIds();
+            var tsIds = tsRepository.GetIds();
             // Candidate ids are prefiltered by text, so they depend on the repository's semicolon
             // id format with water level in meters.
-            var waterLevelTypeIdList = tsRepositoryMaxId.Where(id => id.Contains("WaterLevel;eumIWaterLevel;eumUmeter;Link;")).ToList();
+            var waterLevelTypeIdList = tsIds.Where(id => id.Contains("WaterLevel;eumIWaterLevel;eumUmeter;Link;")).ToList();
 
             foreach (var linkId in linkIdList)
             {
@@ -688,7 +686,7 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
 
                     // The trailing semicolon in the prefix stops a link id from matching longer
                     // ids that start with it. ElementAt(0) throws when no series matches.
-                    var ids = waterLevelTypeIdList.Where(id1 => (id1.Length > id.Length) && (id1.Substring(0, id.Length) == id));
+                    var ids = waterLevelTypeIdList.Where(tsId => (tsId.Length > id.Length) && (tsId.Substring(0, id.Length) == id));
                     timeSeriesDictionary.Add(linkId, tsRepository.Get(ids.ElementAt(0)).Single());
 
                 }
@@ -970,8 +968,8 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
                         var link = (DataSource.DataTypes.msm_Link)dataTables[tableName].Get(muid, false, true);
                         if (removedMuids["msm_Node"].Contains(link._FromNodeID))
                         {
-                            var stationMuids = dataTables["msm_BBoundary"].GetMUIDs("NodeID", link._FromNodeID, false, null, false);
-                            foreach (var boundaryConditionMuid in stationMuids)
+                            var boundaryConditionMuids = dataTables["msm_BBoundary"].GetMUIDs("NodeID", link._FromNodeID, false, null, false);
+                            foreach (var boundaryConditionMuid in boundaryConditionMuids)
                             {
                                 boundaryConditions.Add((DataSource.DataTypes.msm_BBoundary)dataTables["msm_BBoundary"].Get(boundaryConditionMuid, false, true));
                             }
@@ -1108,19 +1106,19 @@ namespace LANNOLOR.Amelia.Tools.SubmodelManager
             var selectField = new List<string> { fromNodeField, toNodeField };
             Dictionary<string, List<object>> muids = tables[tableName].GetMuidAndFieldsWhereOrder(selectField);
 
-            foreach (var field in muids)
+            foreach (var muidVal in muids)
             {
 
                 // Null ends and ends pointing at nodes outside the node table are ignored rather
                 // than throwing on the dictionary lookup.
-                if (field.Value[0] != null && nodeDictionary.ContainsKey((string)field.Value[0]))
+                if (muidVal.Value[0] != null && nodeDictionary.ContainsKey((string)muidVal.Value[0]))
                 {
-                    nodeDictionary[(string)field.Value[0]] += 1;
+                    nodeDictionary[(string)muidVal.Value[0]] += 1;
                 }
 
-                if (field.Value[1] != null && nodeDictionary.ContainsKey((string)field.Value[1]))
+                if (muidVal.Value[1] != null && nodeDictionary.ContainsKey((string)muidVal.Value[1]))
                 {
-                    nodeDictionary[(string)field.Value[1]] += 1;
+                    nodeDictionary[(string)muidVal.Value[1]] += 1;
                 }
             }
         }
